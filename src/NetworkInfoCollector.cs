@@ -55,11 +55,12 @@ namespace tallaLix
             // The count must equal the number of Insert calls per row: seven here.
             helper.InsertCols(7);
 
-            ManagementObjectSearcher moc = new ManagementObjectSearcher("select * from Win32_NetworkAdapter");
+            using ManagementObjectSearcher moc = new ManagementObjectSearcher("select * from Win32_NetworkAdapter");
+            using ManagementObjectCollection collection = moc.Get();
 
             string text;
             object obj;
-            foreach (ManagementObject mo in moc.Get())
+            foreach (ManagementObject mo in collection)
             {
                 obj = mo.Properties["DeviceID"].Value;
                 text = obj == null ? "" : obj.ToString();
@@ -105,12 +106,13 @@ namespace tallaLix
             // Fourteen columns, one per Insert call below.
             helper.InsertCols(14);
 
-            ManagementObjectSearcher moc = new ManagementObjectSearcher("select * from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectSearcher moc = new ManagementObjectSearcher("select * from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectCollection collection = moc.Get();
 
             string text;
             object obj;
             Int32 num;
-            foreach (ManagementObject mo in moc.Get())
+            foreach (ManagementObject mo in collection)
             {
                 obj = mo.Properties["Index"].Value;
                 text = obj == null ? "" : obj.ToString();
@@ -193,12 +195,13 @@ namespace tallaLix
             // Four columns: index, address, subnet and gateway.
             helper.InsertCols(4);
 
-            ManagementObjectSearcher moc = new ManagementObjectSearcher("select Index,IPAddress,IPSubnet,DefaultIPGateway from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectSearcher moc = new ManagementObjectSearcher("select Index,IPAddress,IPSubnet,DefaultIPGateway from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectCollection collection = moc.Get();
 
             string text;
             object obj;
             string[] values;
-            foreach (ManagementObject mo in moc.Get())
+            foreach (ManagementObject mo in collection)
             {
                 obj = mo.Properties["IPAddress"].Value;
                 // Adapters without an IPAddress array, such as adapters with IP disabled, get no
@@ -241,13 +244,14 @@ namespace tallaLix
             helper.CreateTable("DNS Servers");
             helper.InsertCols(2);
 
-            ManagementObjectSearcher moc = new ManagementObjectSearcher("select Index,DNSServerSearchOrder from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectSearcher moc = new ManagementObjectSearcher("select Index,DNSServerSearchOrder from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectCollection collection = moc.Get();
 
             object obj;
             Int32 index;
             string[] values;
             int i;
-            foreach (ManagementObject mo in moc.Get())
+            foreach (ManagementObject mo in collection)
             {
                 obj = mo.Properties["DNSServerSearchOrder"].Value;
                 if (obj != null)
@@ -289,13 +293,14 @@ namespace tallaLix
             helper.CreateTable("DNS Domain Search Order");
             helper.InsertCols(2);
 
-            ManagementObjectSearcher moc = new ManagementObjectSearcher("select Index,DNSDomainSuffixSearchOrder from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectSearcher moc = new ManagementObjectSearcher("select Index,DNSDomainSuffixSearchOrder from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectCollection collection = moc.Get();
 
             object obj;
             Int32 index;
             string[] values;
             int i;
-            foreach (ManagementObject mo in moc.Get())
+            foreach (ManagementObject mo in collection)
             {
                 obj = mo.Properties["DNSDomainSuffixSearchOrder"].Value;
                 if (obj != null)

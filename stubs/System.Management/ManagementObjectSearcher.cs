@@ -20,7 +20,18 @@ namespace System.Management
         public Dictionary<string, PropertyData> Properties { get; } = new Dictionary<string, PropertyData>();
     }
 
-    public class ManagementObjectSearcher
+    /// <summary>
+    /// The objects that a query found. Disposing it releases them.
+    /// </summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
+            Clear();
+        }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string query;
 
@@ -33,7 +44,7 @@ namespace System.Management
         /// Runs "select * from CLASS" or "select A,B from CLASS": each object holds the selected
         /// properties, and a property that this machine has no fact for is null.
         /// </summary>
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             string[] words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             string[] selected = words[1].Split(',');
@@ -44,6 +55,7 @@ namespace System.Management
                 _ => throw new ArgumentException("Invalid class: " + words[3]),
             };
 
+            ManagementObjectCollection objects = new ManagementObjectCollection();
             foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
             {
                 ManagementObject mo = new ManagementObject();
@@ -52,8 +64,16 @@ namespace System.Management
                     if (selected[0] == "*" || selected.Contains(property.Key))
                         mo.Properties[property.Key] = new PropertyData { Value = property.Value };
                 }
-                yield return mo;
+                objects.Add(mo);
             }
+            return objects;
+        }
+
+        /// <summary>
+        /// The searcher holds only its query here, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         private static Int32 Index(NetworkInterface ni)
