@@ -443,9 +443,7 @@ namespace tallaLix
         private static string convert_state(uint state)
         {
             String statestr = "";
-            uint _state;
-            _state = state;
-            switch (_state)
+            switch (state)
             {
                 case MIB_TCP_STATE_CLOSED:
                     statestr = "CLOSED";
