@@ -550,11 +550,11 @@ namespace tallaLix
                 // The port is held in network byte order in the low two bytes of the DWORD, so the
                 // first byte is the high byte. For example, bytes 0x01 0xBB give 256*1 + 187 =
                 // 443. The offset still moves 4 bytes because the field is a full DWORD.
-                tcpTable.table[i].dwLocalPort = 256 * (uint)dataTCP[offsetTCP] + (uint)dataTCP[offsetTCP + 1];
+                tcpTable.table[i].dwLocalPort = 256 * (uint)dataTCP[offsetTCP] + dataTCP[offsetTCP + 1];
                 offsetTCP += 4;
                 tcpTable.table[i].dwRemoteAddr = BitConverter.ToUInt32(dataTCP, offsetTCP);
                 offsetTCP += 4;
-                tcpTable.table[i].dwRemotePort = 256 * (uint)dataTCP[offsetTCP] + (uint)dataTCP[offsetTCP + 1];
+                tcpTable.table[i].dwRemotePort = 256 * (uint)dataTCP[offsetTCP] + dataTCP[offsetTCP + 1];
                 offsetTCP += 4;
             }
 
@@ -590,7 +590,7 @@ namespace tallaLix
             {
                 udpTable.table[i].dwLocalAddr = BitConverter.ToUInt32(dataUDP, offsetUDP);
                 offsetUDP += 4;
-                udpTable.table[i].dwLocalPort = 256 * (uint)dataUDP[offsetUDP] + (uint)dataUDP[offsetUDP + 1];
+                udpTable.table[i].dwLocalPort = 256 * (uint)dataUDP[offsetUDP] + dataUDP[offsetUDP + 1];
                 offsetUDP += 4;
             }
 
