@@ -186,7 +186,7 @@ namespace tallaLix
 
             helper.CloseTable();
 
-            return 0;
+            return NO_ERROR;
         }
 
         private static Int32 GetIPAddresses()
@@ -236,7 +236,7 @@ namespace tallaLix
 
             helper.CloseTable();
 
-            return 0;
+            return NO_ERROR;
         }
 
         private static Int32 GetDNS_Servers()
@@ -285,7 +285,7 @@ namespace tallaLix
 
             helper.CloseTable();
 
-            return 0;
+            return NO_ERROR;
         }
 
         private static Int32 GetDNSDomainSearchOrder()
@@ -332,7 +332,7 @@ namespace tallaLix
 
             helper.CloseTable();
 
-            return 0;
+            return NO_ERROR;
         }
 
         /* NETSTAT */
@@ -433,7 +433,7 @@ namespace tallaLix
                 srdr.Close();
             }
 
-            return 0;
+            return NO_ERROR;
         }// end int GetServiceTable()
 
         /// <summary>
