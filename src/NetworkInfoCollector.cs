@@ -47,7 +47,7 @@ namespace tallaLix
         [DllImport("iphlpapi.dll", SetLastError = true)]
         private static extern Int32 GetTcpTable(Byte[] pTcpTable, out Int32 pdwSize, Boolean bOrder);
         [DllImport("iphlpapi.dll", SetLastError = true)]
-        public static extern Int32 GetUdpTable(Byte[] UcpTable, out Int32 pdwSize, Boolean bOrder);
+        public static extern Int32 GetUdpTable(Byte[] pUdpTable, out Int32 pdwSize, Boolean bOrder);
 
         private static Int32 GetNetworkAdapters()
         {
@@ -383,7 +383,7 @@ namespace tallaLix
         {
             public string servicename;
             public string port;
-            public string protocal;
+            public string protocol;
         }
 
         private static Int32 GetServiceTable()
@@ -419,12 +419,12 @@ namespace tallaLix
                         string servicename = splitdata[0];
                         string[] splitdata1 = Regex.Split(splitdata[2], "(/)");
                         string port = splitdata1[0];
-                        string protocal = splitdata1[2];
+                        string protocol = splitdata1[2];
 
                         svcinfo svc = new svcinfo();
                         svc.servicename = servicename;
                         svc.port = port;
-                        svc.protocal = protocal;
+                        svc.protocol = protocol;
                         ServiceTable.Add(svc);
                     }
                     catch { }
