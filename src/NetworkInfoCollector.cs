@@ -55,8 +55,8 @@ namespace tallaLix
             // The count must equal the number of Insert calls per row: seven here.
             helper.InsertCols(7);
 
-            using ManagementObjectSearcher moc = new ManagementObjectSearcher("select * from Win32_NetworkAdapter");
-            using ManagementObjectCollection collection = moc.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_NetworkAdapter");
+            using ManagementObjectCollection collection = searcher.Get();
 
             string text;
             object obj;
@@ -106,8 +106,8 @@ namespace tallaLix
             // Fourteen columns, one per Insert call below.
             helper.InsertCols(14);
 
-            using ManagementObjectSearcher moc = new ManagementObjectSearcher("select * from Win32_NetworkAdapterConfiguration");
-            using ManagementObjectCollection collection = moc.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectCollection collection = searcher.Get();
 
             string text;
             object obj;
@@ -195,8 +195,8 @@ namespace tallaLix
             // Four columns: index, address, subnet and gateway.
             helper.InsertCols(4);
 
-            using ManagementObjectSearcher moc = new ManagementObjectSearcher("select Index,IPAddress,IPSubnet,DefaultIPGateway from Win32_NetworkAdapterConfiguration");
-            using ManagementObjectCollection collection = moc.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("select Index,IPAddress,IPSubnet,DefaultIPGateway from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectCollection collection = searcher.Get();
 
             string text;
             object obj;
@@ -244,8 +244,8 @@ namespace tallaLix
             helper.CreateTable("DNS Servers");
             helper.InsertCols(2);
 
-            using ManagementObjectSearcher moc = new ManagementObjectSearcher("select Index,DNSServerSearchOrder from Win32_NetworkAdapterConfiguration");
-            using ManagementObjectCollection collection = moc.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("select Index,DNSServerSearchOrder from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectCollection collection = searcher.Get();
 
             object obj;
             Int32 index;
@@ -293,8 +293,8 @@ namespace tallaLix
             helper.CreateTable("DNS Domain Search Order");
             helper.InsertCols(2);
 
-            using ManagementObjectSearcher moc = new ManagementObjectSearcher("select Index,DNSDomainSuffixSearchOrder from Win32_NetworkAdapterConfiguration");
-            using ManagementObjectCollection collection = moc.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("select Index,DNSDomainSuffixSearchOrder from Win32_NetworkAdapterConfiguration");
+            using ManagementObjectCollection collection = searcher.Get();
 
             object obj;
             Int32 index;
